@@ -9,7 +9,7 @@
 #include <X11/Xlib.h>
 
 typedef struct { int x, y; } POINT;
-typedef struct { unsigned pid; int left, top, right, bottom; unsigned style; int zoomed; } Window_;
+typedef struct { unsigned pid; int left, top, right, bottom; unsigned style; int zoomed; } ModelWindow;
 
 static Display *display(void) {
     static Display *d;
@@ -18,15 +18,15 @@ static Display *display(void) {
 }
 
 /* The model's window, or NULL where USER32_WINDOW is unset or malformed. */
-static const Window_ *model(void) {
-    static Window_ w;
+static const ModelWindow *model(void) {
+    static ModelWindow w;
     const char *s = getenv("USER32_WINDOW");
     if (!s || sscanf(s, "%u,%d,%d,%d,%d,%x,%d", &w.pid, &w.left, &w.top, &w.right, &w.bottom,
                      &w.style, &w.zoomed) != 7) return NULL;
     return &w;
 }
 
-static const Window_ *window(void *handle) { return handle == (void *)1 ? model() : NULL; }
+static const ModelWindow *window(void *handle) { return handle == (void *)1 ? model() : NULL; }
 
 int GetSystemMetrics(int index) {
     Display *d = display();
@@ -52,14 +52,14 @@ int GetCursorPos(POINT *point) {
 }
 
 void *WindowFromPoint(POINT p) {
-    const Window_ *w = model();
+    const ModelWindow *w = model();
     return w && p.x >= w->left && p.x < w->right && p.y >= w->top && p.y < w->bottom ? (void *)1 : NULL;
 }
 
 void *GetAncestor(void *handle, unsigned flags) { return handle; }
 
 unsigned GetWindowThreadProcessId(void *handle, unsigned *pid) {
-    const Window_ *w = window(handle);
+    const ModelWindow *w = window(handle);
     *pid = w ? w->pid : 0;
     return w ? 1 : 0;
 }
@@ -67,7 +67,7 @@ unsigned GetWindowThreadProcessId(void *handle, unsigned *pid) {
 /* Answers WM_NCHITTEST by a standard caption 30 pixels high, with 46-pixel buttons at its right. */
 intptr_t SendMessageTimeout(void *handle, unsigned message, uintptr_t wParam, intptr_t lParam,
                             unsigned flags, unsigned timeout, uintptr_t *result) {
-    const Window_ *w = window(handle);
+    const ModelWindow *w = window(handle);
     if (!w || message != 0x84) return 0;
     int x = (short)(lParam & 0xffff), y = (short)((lParam >> 16) & 0xffff);
     if (y >= w->top + 30) *result = 1;              /* HTCLIENT */
@@ -79,12 +79,12 @@ intptr_t SendMessageTimeout(void *handle, unsigned message, uintptr_t wParam, in
 }
 
 int GetWindowLong(void *handle, int index) {
-    const Window_ *w = window(handle);
+    const ModelWindow *w = window(handle);
     return w ? (int)w->style : 0;
 }
 
 int IsZoomed(void *handle) {
-    const Window_ *w = window(handle);
+    const ModelWindow *w = window(handle);
     return w && w->zoomed;
 }
 
