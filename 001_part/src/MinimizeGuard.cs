@@ -62,7 +62,7 @@ internal class MinimizeGuard {
             return false; // fail open
         int style = GetWindowLong(window, -16); // GWL_STYLE
         uint command;
-        switch ((ulong)hit.ToUInt64()) {
+        switch (hit.ToUInt64()) {
             // Acts only when the style shows the matching button; otherwise native handling
             // applies.
             case 8: if ((style & 0x00020000) == 0) return false; command = 0xf020; break; // minimise button
