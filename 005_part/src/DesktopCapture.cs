@@ -79,7 +79,7 @@ class DesktopCapture {
           // Subtracting the two tick counts stays correct across the wraparound of
           // Environment.TickCount. For example, at 8 fps the frame budget is 125 ms, so a frame
           // that took 40 ms sleeps 85 ms and a frame slower than 125 ms doesn't sleep at all.
-          int wait=1000/Fps-(int)(uint)(Environment.TickCount-started);
+          int wait=1000/Fps-(Environment.TickCount-started);
           if(wait>0) Thread.Sleep(wait);
         }
       }
