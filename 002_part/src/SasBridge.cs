@@ -22,8 +22,8 @@ internal class SasBridge {
       StringComparison.OrdinalIgnoreCase)) return 2;
     // A failed token query exits 3, the same as a value other than 1.
     using (var id=WindowsIdentity.GetCurrent())
-      if (!GetTokenInformation(id.Token,26,out int elevated,4,out int len)||
-        elevated!=1) return 3;
+      if (!GetTokenInformation(id.Token,26,out int uiAccess,4,out int len)||
+        uiAccess!=1) return 3;
     using (var p=Registry.LocalMachine.OpenSubKey(
       @"SOFTWARE\Microsoft\Windows\CurrentVersion\Policies\System")) {
       if (p==null||!Equals(p.GetValue("EnableLUA"),1)) return 4;
