@@ -36,7 +36,7 @@ static class Mono {
 }
 
 public class SasBridgeTests {
-    static (int Code, string Out, string Error) Run(string args) => Mono.Run("002_part", "SasBridge", args);
+    static (int Code, string Out, string Error) Run(string args) => Mono.Run("SasBridge", "SasBridge", args);
 
     [Theory]
     [InlineData("check")]
@@ -51,7 +51,7 @@ public class SasBridgeTests {
 
 public class DeviceKeyProtectionTests {
     static (int Code, string Out, string Error) Run(string args, string input) =>
-        Mono.Run("003_part", "DeviceKeyProtection", args, input + "\n");
+        Mono.Run("DeviceKeyProtection", "DeviceKeyProtection", args, input + "\n");
 
     static string Base64(int bytes) => Convert.ToBase64String(RandomNumberGenerator.GetBytes(bytes));
 
@@ -78,7 +78,7 @@ public class DeviceKeyProtectionTests {
 
 public class FileClipboardTests {
     static (int Code, string Out, string Error) Run(string args, string input = "") =>
-        Mono.Run("004_part", "FileClipboard", args, input);
+        Mono.Run("FileClipboard", "FileClipboard", args, input);
 
     [Fact]
     public void ReadWithNoFileListPrintsAnEmptyArray() => Assert.Equal((0, "[]", ""), Run("read"));
@@ -95,14 +95,14 @@ public class FileClipboardTests {
 public class DesktopCaptureTests {
     [Fact]
     public void SelfTestPasses() => Assert.Equal((0, "Native capture self-test passed (no screen captured).\n", ""),
-        Mono.Run("005_part", "DesktopCapture", "--self-test"));
+        Mono.Run("DesktopCapture", "DesktopCapture", "--self-test"));
 
     [Theory]
     [InlineData(0, 0, 640, 480, 640, 480)]
     [InlineData(0, 0, Mono.Width, Mono.Height, 1920, 1080)]
     public void FramesArePngsOfTheRectangleFittedTo1920x1080(int left, int top, int width, int height,
                                                              int frameWidth, int frameHeight) {
-        using var process = Mono.Start("005_part", "DesktopCapture", "");
+        using var process = Mono.Start("DesktopCapture", "DesktopCapture", "");
         process.StandardInput.WriteLine($"{{\"left\":{left},\"top\":{top},\"width\":{width},\"height\":{height}}}");
         process.StandardInput.Flush();
         var reader = new BinaryReader(process.StandardOutput.BaseStream);
@@ -122,14 +122,14 @@ public class DesktopCaptureTests {
     [InlineData("not json")]
     public void RectangleOffTheScreenOrNotJsonExits1(string line) =>
         Assert.Equal((1, "", "Compatibility capture could not read the approved display.\n"),
-            Mono.Run("005_part", "DesktopCapture", "", line + "\n"));
+            Mono.Run("DesktopCapture", "DesktopCapture", "", line + "\n"));
 }
 
 public class MinimizeGuardTests {
     // The owner's window, pid 42, from (100,100) to (900,700): its caption's buttons lie at
     // x 854..899 (close), 808..853 (maximise) and 762..807 (minimise), y 100..129.
     static (int Code, string Out, string Error) Run(string window, string events) =>
-        Mono.Run("001_part/example", "MinimizeGuardExample", "42", events, window);
+        Mono.Run("MinimizeGuard/example", "MinimizeGuardExample", "42", events, window);
 
     static string Press(int x, int y) =>
         $"move {Math.Round(x * 65535.0 / (Mono.Width - 1))} {Math.Round(y * 65535.0 / (Mono.Height - 1))}\ndown 0\n";
